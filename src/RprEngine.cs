@@ -422,6 +422,7 @@ namespace ProRender
         {
             if (Initialized)
                 return true;
+            Quality = GetRenderQuality();
 
             if (ProRenderPlugIn.Instance.ProRenderTraceEnabled)
             {

@@ -487,6 +487,19 @@ namespace ProRender
         }
 
         /// <summary>
+        /// Applies the field's value through the action, then the field's texture child to pbr when
+        /// its slot is on and textures are allowed.
+        /// </summary>
+        private void SetFromField<TField>(string fieldName, PhysicallyBasedMaterial pbr, TextureType textureType, RenderTexture.TextureGeneration tg, Action<TField> action) where TField : Field
+        {
+            if (Fields.GetField(fieldName) is TField field)
+                action(field);
+
+            if (tg != RenderTexture.TextureGeneration.Disallow && FindChild(fieldName) is RenderTexture texture && ChildSlotOn(fieldName))
+                pbr.SetTexture(FromRenderTexture(texture, ChildSlotAmount(fieldName), tg), textureType);
+        }
+
+        /// <summary>
         /// Bakes the render texture to a file and wraps it as a document texture.
         /// </summary>
         private Rhino.DocObjects.Texture FromRenderTexture(RenderTexture renderTexture, double amount, RenderTexture.TextureGeneration tg)
