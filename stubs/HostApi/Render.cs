@@ -127,9 +127,11 @@ namespace Rhino.Render
         readonly Dictionary<StandardChannels, float[]> channels = new Dictionary<StandardChannels, float[]>();
         Size size;
 
+        /// <summary>A new window holds the RGBA channel; other channels are added.</summary>
         public static RenderWindow Create(Size size)
         {
             var window = new RenderWindow();
+            window.channels[StandardChannels.RGBA] = new float[0];
             window.SetSize(size);
             return window;
         }

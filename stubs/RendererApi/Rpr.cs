@@ -53,8 +53,6 @@ namespace RadeonProRender
         [StructLayout(LayoutKind.Sequential)]
         public struct FramebufferFormat { public uint NumComponents; public uint Type; }
 
-        delegate void ProgressCallback(float progress, IntPtr data);
-
         class Obj
         {
             public IntPtr Context;
@@ -407,7 +405,6 @@ namespace RadeonProRender
             Set(context, "Abort", false);
             int iterations = (int)Value(ctx, ContextInfo.ITERATIONS.ToString(), 1u);
             var callbackPtr = Value(ctx, ContextInfo.RENDER_UPDATE_CALLBACK_FUNC.ToString(), IntPtr.Zero);
-            var callback = callbackPtr == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<ProgressCallback>(callbackPtr);
             var colour = Get(Value(ctx, "Aov" + Aov.COLOR, IntPtr.Zero));
             var sample = EnvironmentColour(Get(Value(ctx, "Scene", IntPtr.Zero)));
             for (int i = 0; i < iterations; i++)
@@ -426,7 +423,11 @@ namespace RadeonProRender
                             data[p + 3] += 1;
                         }
                 }
-                callback?.Invoke((i + 1) / (float)iterations, IntPtr.Zero);
+                if (callbackPtr != IntPtr.Zero)
+                    unsafe
+                    {
+                        ((delegate* unmanaged<float, IntPtr, void>)callbackPtr)((i + 1) / (float)iterations, IntPtr.Zero);
+                    }
             }
             return Status.SUCCESS;
         }
