@@ -382,9 +382,9 @@ namespace Rhino.Render.ChangeQueue
         {
             var vp = view.Viewport;
             var z = vp.CameraZ;
-            var y = vp.CameraUp;
-            y.Unitize();
-            var x = Vector3d.CrossProduct(y, z);
+            var x = Vector3d.CrossProduct(vp.CameraUp, z);
+            x.Unitize();
+            var y = Vector3d.CrossProduct(z, x);
             var location = light.Data.Location;
             var direction = light.Data.Direction;
             light.Data.Location = vp.CameraLocation + x * location.X + y * location.Y + z * location.Z;

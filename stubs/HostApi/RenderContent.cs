@@ -281,29 +281,27 @@ namespace Rhino.Render
         /// <summary>A material that displays and renders as the given plain material.</summary>
         public static RenderMaterial CreateBasicMaterial(Material material, RhinoDoc doc)
         {
-            return new BasicMaterial { Name = material.Name, Document = doc, material = material };
+            var basic = new BasicMaterial { Name = material.Name, Document = doc };
+            basic.SetParameter("diffuse", new Color4f(material.DiffuseColor));
+            basic.SetParameter("emission", new Color4f(material.EmissionColor));
+            basic.SetParameter("transparency", material.Transparency);
+            basic.SetParameter("ior", material.IndexOfRefraction);
+            basic.SetParameter("reflectivity", material.Reflectivity);
+            return basic;
         }
     }
 
     [System.Runtime.InteropServices.Guid("3e0f1c52-7f1a-4d3c-9d8e-1a2b3c4d5e05")]
     class BasicMaterial : RenderMaterial
     {
-        internal Material material = new Material();
-
         public override void SimulateMaterial(ref Material simulation, RenderTexture.TextureGeneration tg)
         {
             base.SimulateMaterial(ref simulation, tg);
-            simulation.DiffuseColor = material.DiffuseColor;
-            simulation.EmissionColor = material.EmissionColor;
-            simulation.Transparency = material.Transparency;
-            simulation.IndexOfRefraction = material.IndexOfRefraction;
-            simulation.Reflectivity = material.Reflectivity;
-            if (material.IsPhysicallyBased)
-            {
-                simulation.ToPhysicallyBased();
-                foreach (var p in typeof(PhysicallyBasedMaterial).GetProperties().Where(p => p.CanWrite))
-                    p.SetValue(simulation.PhysicallyBased, p.GetValue(material.PhysicallyBased));
-            }
+            simulation.DiffuseColor = ((Color4f)GetParameter("diffuse")).AsSystemColor();
+            simulation.EmissionColor = ((Color4f)GetParameter("emission")).AsSystemColor();
+            simulation.Transparency = (double)GetParameter("transparency");
+            simulation.IndexOfRefraction = (double)GetParameter("ior");
+            simulation.Reflectivity = (double)GetParameter("reflectivity");
         }
     }
 

@@ -120,10 +120,10 @@ namespace RadeonProRender
                 return objects.Where(p => p.Value.List == 0).Select(p => p.Key).ToArray();
         }
 
-        /// <summary>A copy of the values kept for an object, null for an unknown handle.</summary>
+        /// <summary>A copy of the values kept for an object (IntPtr.Zero: the global parameters), null for an unknown handle.</summary>
         public static IReadOnlyDictionary<string, object> Inspect(IntPtr handle)
         {
-            var obj = Get(handle);
+            var obj = handle == IntPtr.Zero ? global : Get(handle);
             if (obj == null)
                 return null;
             lock (obj)
@@ -381,12 +381,12 @@ namespace RadeonProRender
         public static Status ContextSetParameterByKey1f(IntPtr context, ContextInfo key, float value) => Set(context, key.ToString(), value);
         public static Status ContextSetParameterByKeyPtr(IntPtr context, ContextInfo key, IntPtr value) => Set(context, key.ToString(), value);
 
-        static readonly Dictionary<ContextInfo, uint> globals = new Dictionary<ContextInfo, uint>();
+        static readonly Obj global = new Obj();
 
         static Status Global(ContextInfo key, uint value)
         {
-            lock (sync)
-                globals[key] = value;
+            lock (global)
+                global.Values[key.ToString()] = value;
             return Status.SUCCESS;
         }
 
