@@ -244,7 +244,7 @@ namespace ProRender
 
             // Textures from the xml are only attached when texture generation is allowed; with
             // Disallow only plain values are applied.
-            var preview = tg == RenderTexture.TextureGeneration.Disallow;
+            var preview = tg != RenderTexture.TextureGeneration.Disallow;
 
             // Must switch the simulation to physically based before reading PhysicallyBased, or
             // pbr has nothing to set.

@@ -316,6 +316,11 @@ namespace RadeonProRender
             Set(image, "Height", (int)d.Height);
             Set(image, "Components", (int)format.NumComponents);
             Set(image, "Data", pixels);
+            var mean = new float[3];
+            for (int p = 0; p < pixels.Length; p += (int)format.NumComponents)
+                for (int c = 0; c < Math.Min(3, format.NumComponents); c++)
+                    mean[c] += pixels[p + c] * format.NumComponents / pixels.Length;
+            Set(image, "Mean", mean);
             return status;
         }
 
@@ -434,17 +439,9 @@ namespace RadeonProRender
 
         static float[] EnvironmentColour(Obj scene)
         {
-            var mean = new float[3];
             var light = scene == null ? null : Get(Value(scene, "EnvironmentLight", IntPtr.Zero));
             var image = light == null ? null : Get(Value(light, "Image", IntPtr.Zero));
-            if (image == null)
-                return mean;
-            var data = Value<float[]>(image, "Data", null);
-            int components = Value(image, "Components", 4);
-            for (int p = 0; p < data.Length; p += components)
-                for (int c = 0; c < 3; c++)
-                    mean[c] += data[p + c] * components / data.Length;
-            return mean;
+            return image == null ? new float[3] : Value<float[]>(image, "Mean", null);
         }
 
         public static Status ContextGetInfo(IntPtr context, ContextInfo info, long size, IntPtr data, out long sizeRet)

@@ -76,14 +76,11 @@ namespace ProRender.Tests
 
         public static IntPtr Scene => Value<IntPtr>(Context, "Scene");
 
-        /// <summary>The mean colour of the scene's environment light image, or null without one.</summary>
-        public static float[] EnvironmentColour(IntPtr light)
-        {
-            if (light == IntPtr.Zero)
-                return null;
-            var data = Value<float[]>(Value<IntPtr>(light, "Image"), "Data");
-            return Enumerable.Range(0, 3).Select(c => data.Where((v, i) => i % 4 == c).Average()).ToArray();
-        }
+        /// <summary>The scene's environment light.</summary>
+        public static IntPtr SceneLight => Value<IntPtr>(Scene, "EnvironmentLight");
+
+        /// <summary>The mean colour of a light's image, rounded.</summary>
+        public static float[] Colour(IntPtr light) => Value<float[]>(Value<IntPtr>(light, "Image"), "Mean").Select(c => (float)Math.Round(c, 2)).ToArray();
     }
 
     /// <summary>A view in the ProRender display mode, shut down on dispose.</summary>
