@@ -35,7 +35,7 @@ namespace Rhino.DocObjects
 {
     public class ViewportInfo
     {
-        double left = -1, right = 1, bottom = -0.75, top = 0.75, near = 0.1, far = 1000;
+        readonly double left = -1, right = 1, bottom = -0.75, top = 0.75, near = 0.1, far = 1000;
 
         public Rhino.Geometry.Point3d CameraLocation { get; set; } = new Rhino.Geometry.Point3d(0, -20, 5);
         public Rhino.Geometry.Vector3d CameraDirection { get; set; } = new Rhino.Geometry.Vector3d(0, 1, -0.25);
@@ -54,12 +54,6 @@ namespace Rhino.DocObjects
                 z.Unitize();
                 return z;
             }
-        }
-
-        public bool SetFrustum(double left, double right, double bottom, double top, double nearDistance, double farDistance)
-        {
-            this.left = left; this.right = right; this.bottom = bottom; this.top = top; near = nearDistance; far = farDistance;
-            return true;
         }
 
         public bool GetFrustum(out double left, out double right, out double bottom, out double top, out double nearDistance, out double farDistance)
@@ -128,7 +122,6 @@ namespace Rhino.DocObjects
         public double SheenTint { get; set; }
         public bool SetTexture(Texture texture, TextureType which) { textures[which] = texture; return true; }
         public Texture GetTexture(TextureType which) => textures.TryGetValue(which, out var t) ? t : null;
-        public Texture[] GetTextures() => textures.Values.ToArray();
     }
 
     /// <summary>The display material: plain values, or physically based once converted.</summary>
@@ -141,7 +134,6 @@ namespace Rhino.DocObjects
         public double IndexOfRefraction { get; set; } = 1;
         public double Reflectivity { get; set; }
         public PhysicallyBasedMaterial PhysicallyBased { get; private set; }
-        public bool IsPhysicallyBased => PhysicallyBased != null;
 
         public void ToPhysicallyBased()
         {
@@ -189,12 +181,10 @@ namespace Rhino.FileIO
         public FileReference(string fullPath, string relativePath, ContentHash hash, FileReferenceStatus status)
         {
             FullPath = fullPath;
-            RelativePath = relativePath;
             ContentHash = hash;
         }
 
         public string FullPath { get; }
-        public string RelativePath { get; }
         public ContentHash ContentHash { get; }
     }
 }
@@ -222,7 +212,6 @@ namespace Rhino.Collections
     public class ArchivableDictionary
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public bool ContainsKey(string key) => values.ContainsKey(key);
         public void Set(string key, int value) => values[key] = value;
         public void Set(string key, bool value) => values[key] = value;
         public void Set(string key, double value) => values[key] = value;

@@ -276,7 +276,6 @@ namespace Rhino.Geometry
         public MeshFace(int a, int b, int c) { A = a; B = b; C = c; D = c; }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
         public bool IsQuad => C != D;
-        public bool IsTriangle => C == D;
     }
 
     public class Mesh
@@ -360,12 +359,10 @@ namespace Rhino.Geometry
             return true;
         }
 
+        /// <summary>The host keeps the coordinates for the mapping; this stand-in has no cache.</summary>
         public void SetCachedTextureCoordinates(Rhino.Render.TextureMapping mapping, ref Transform xf)
         {
-            CachedMapping = mapping;
         }
-
-        public Rhino.Render.TextureMapping CachedMapping { get; private set; }
     }
 
     public enum LightStyle { None, CameraDirectional, CameraPoint, CameraSpot, WorldDirectional, WorldPoint, WorldSpot, Ambient, WorldLinear, WorldRectangular }

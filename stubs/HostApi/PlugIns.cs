@@ -44,7 +44,6 @@ namespace Rhino.Commands
 namespace Rhino.UI
 {
     public enum ShowPanelReason { Show, ShowOnDeactivate }
-    public enum PanelType { PerDoc, System }
 
     public interface IPanel
     {

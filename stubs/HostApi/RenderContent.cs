@@ -69,8 +69,6 @@ namespace Rhino.Render.Fields
         public Field AddTextured(string key, Color4f value, string prompt, bool treatAsLinear, int sectionId) => Add(key, value, prompt, sectionId, true);
 
         public Field GetField(string key) => fields.FirstOrDefault(f => f.Key == key);
-        public IEnumerable<Field> InSection(int sectionId) => fields.Where(f => f.SectionId == sectionId);
-        public bool ContainsField(string key) => GetField(key) != null;
 
         public bool TryGetValue<T>(string key, out T value)
         {
@@ -161,7 +159,6 @@ namespace Rhino.Render
         public FieldDictionary Fields { get; } = new FieldDictionary();
         public RhinoDoc Document { get; internal set; }
         public RhinoDoc DocumentAssoc => Document;
-        public RenderContent Parent { get; private set; }
 
         /// <summary>Registers every content class of the plug-in's assembly with the host.</summary>
         public static Type[] RegisterContent(Rhino.PlugIns.PlugIn plugin)
@@ -200,7 +197,6 @@ namespace Rhino.Render
             else
             {
                 children[childSlotName] = renderContent;
-                renderContent.Parent = this;
                 renderContent.Document = Document;
             }
             return true;
@@ -210,7 +206,6 @@ namespace Rhino.Render
         public bool ChildSlotOn(string childSlotName) => slots.TryGetValue(childSlotName, out var s) ? s.on : FindChild(childSlotName) != null;
         public double ChildSlotAmount(string childSlotName) => slots.TryGetValue(childSlotName, out var s) ? s.amount : 100.0;
         public void SetChildSlotOn(string childSlotName, bool bOn, ChangeContexts cc) => slots[childSlotName] = (bOn, ChildSlotAmount(childSlotName));
-        public void SetChildSlotAmount(string childSlotName, double amount, ChangeContexts cc) => slots[childSlotName] = (ChildSlotOn(childSlotName), amount);
 
         public RenderContent MakeCopy()
         {

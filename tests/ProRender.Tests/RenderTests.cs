@@ -81,6 +81,34 @@ namespace ProRender.Tests
         }
 
         [Fact]
+        public void DocumentEditsReachTheRunningRender()
+        {
+            var doc = Host.Document();
+            using (var view = new View(doc, 100000000))
+            {
+                var plane = doc.Objects.First();
+                doc.Objects.Transform(plane.Id, Transform.Translation(new Vector3d(0, 0, 3)));
+                Assert.Contains(Host.Value<IntPtr[]>(Host.Scene, "Shapes"), s => Host.Value<float[]>(s, "Transform")?[14] == 3);
+
+                plane.RenderMaterial.BeginChange(RenderContent.ChangeContexts.Program);
+                plane.RenderMaterial.SetParameter("diffuse", new Rhino.Display.Color4f(0, 1, 0, 1));
+                plane.RenderMaterial.EndChange();
+                var colours = Host.Value<IntPtr[]>(Host.Scene, "Shapes").Select(s => Host.Value<IntPtr>(s, "Material")).Where(m => m != IntPtr.Zero)
+                    .Select(m => string.Join(",", Host.Value<float[]>(m, "BASE_COLOR") ?? new float[0]));
+                Assert.Contains("0,1,0,1", colours);
+
+                doc.Objects.Delete(plane.Id);
+                Assert.Equal(4, Host.List(Rpr.ContextInfo.LIST_CREATED_SHAPES).Length);
+
+                var spot = doc.Lights.Single(l => l.IsSpotLight);
+                doc.Lights.Modify(spot.Id, new Rhino.Geometry.Light { LightStyle = LightStyle.WorldDirectional });
+                doc.Lights.Delete(doc.Lights.Single(l => l.LightStyle == LightStyle.WorldPoint).Id);
+                var kinds = Host.Value<IntPtr[]>(Host.Scene, "Lights").Select(l => Host.Value<string>(l, "Kind"));
+                Assert.Equal(new[] { "Directional" }, kinds);
+            }
+        }
+
+        [Fact]
         public void ClippingPlanesAndRenderSettingsReachTheContextAtUltra()
         {
             var doc = Host.Document();
