@@ -1,7 +1,8 @@
 // Stand-in for the renderer API (class Rpr). The real renderer is a native library that is not
 // rebuilt here: this plain replacement only hands out handles, keeps every object it creates with
 // the values set on it, keeps frame buffer and image data, and on ContextRender accumulates the
-// scene's environment colour into the colour AOV, calling the progress callback as it goes.
+// scene's environment colour into the colour AOV, calling the progress callback as it goes; each
+// call takes at least a millisecond.
 // No ray tracing is done. Contexts() and Inspect() let the host's part look at what was created.
 using System;
 using System.Collections.Generic;
@@ -412,6 +413,8 @@ namespace RadeonProRender
             var callbackPtr = Value(ctx, ContextInfo.RENDER_UPDATE_CALLBACK_FUNC.ToString(), IntPtr.Zero);
             var colour = Get(Value(ctx, "Aov" + Aov.COLOR, IntPtr.Zero));
             var sample = EnvironmentColour(Get(Value(ctx, "Scene", IntPtr.Zero)));
+            // A render call takes time, as a real one does.
+            System.Threading.Thread.Sleep(1);
             for (int i = 0; i < iterations; i++)
             {
                 if (Value(ctx, "Abort", false))
