@@ -91,6 +91,7 @@ namespace ProRender.Tests
             var sections = material.CallAddUserInterfaceSections();
             var section = Assert.IsType<RprLibraryMaterialSection>(sections[0]);
             Assert.Equal(RprLibraryMaterialParams.Groups.Select(g => g.Name), sections.Skip(1).Cast<AutomaticSection>().Select(s => s.Caption.English));
+            Assert.Equal(Array.FindIndex(RprLibraryMaterialParams.Groups, g => g.Name == "Sheen"), material.Fields.GetField("sheen.tint").SectionId);
             Assert.Equal(material.FileName, section.Children.OfType<Label>().Single().Text);
             var makeCustom = section.Children.OfType<CheckBox>().Single();
             makeCustom.Checked = true;
@@ -113,6 +114,8 @@ namespace ProRender.Tests
             var pbr = material.SimulatedMaterial(RenderTexture.TextureGeneration.Allow).PhysicallyBased;
             Assert.EndsWith("checker.bmp", pbr.GetTexture(TextureType.Color).FileName);
             Assert.Null(material.SimulatedMaterial(RenderTexture.TextureGeneration.Disallow).PhysicallyBased.GetTexture(TextureType.Color));
+            material.IsCustom = true;
+            Assert.EndsWith("checker.bmp", material.SimulatedMaterial(RenderTexture.TextureGeneration.Allow).PhysicallyBased.GetTexture(TextureType.Color).FileName);
 
             var doc = Host.Document();
             doc.Objects.AddMesh(Mesh.CreateFromPlane(Plane.WorldXY, new Interval(0, 1), new Interval(0, 1), 1, 1), material);
