@@ -138,7 +138,6 @@ namespace Rhino.Render
 
         public string ProgressText { get; private set; }
         public float Progress { get; private set; }
-        public RenderSuccessCode? EndCode { get; private set; }
 
         public Size Size() => size;
 
@@ -183,7 +182,8 @@ namespace Rhino.Render
             Progress = progress;
         }
 
-        public void EndAsyncRender(RenderSuccessCode successCode) => EndCode = successCode;
+        /// <summary>The host closes its render session here; the window keeps its pixels and progress.</summary>
+        public void EndAsyncRender(RenderSuccessCode successCode) { }
 
         public void Invalidate() { }
 

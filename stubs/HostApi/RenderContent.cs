@@ -20,13 +20,12 @@ namespace Rhino.Render.Fields
     {
         internal Field(string key, object value, string prompt, int sectionId, bool textured)
         {
-            Key = key; ValueAsObject = value; Prompt = prompt; SectionId = sectionId; IsTextured = textured;
+            Key = key; ValueAsObject = value; Prompt = prompt; SectionId = sectionId;
         }
 
         public string Key { get; }
         public string Prompt { get; }
         public int SectionId { get; }
-        public bool IsTextured { get; }
         public object ValueAsObject { get; internal set; }
     }
 
