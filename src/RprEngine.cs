@@ -788,9 +788,10 @@ namespace ProRender
                 // if updated pixels then FillRenderWindow
                 if (hasUpdate)
                 {
+                    // Cleared before the fill, so pixels flagged during the fill are shown next time.
+                    hasUpdate = false;
                     FillRenderWindow();
                     PostRenderWindowFill();
-                    hasUpdate = false;
                 }
                 while (Paused)
                 {
@@ -1364,7 +1365,10 @@ namespace ProRender
             RprMaterialFactory factory = new RprMaterialFactory(this, bake);
             IntPtr materialPtr = factory.CreateMaterial(renderMaterial);
             if (materialPtr == IntPtr.Zero)
+            {
+                factory.Dispose();
                 return null;
+            }
 
             material = new MaterialData(materialPtr, factory, this);
             materialsMap.Add(materialId, material);

@@ -390,7 +390,7 @@ namespace ProRender
                 }
                 ConvertParameter(closureNodeHolder, holder, "emission.color",
                     pbr, Rhino.DocObjects.TextureType.PhysicallyBasedEmission, preview,
-                    (color) => { pbr.Emission = new Color4f(color.R * emissionWeight, color.G * emissionWeight, color.B * emissionWeight, color.A * emissionWeight); });
+                    (color) => { pbr.Emission = new Color4f(color.R * emissionWeight, color.G * emissionWeight, color.B * emissionWeight, color.A); });
 
                 ConvertParameter(closureNodeHolder, holder, "refraction.weight",
                     pbr, Rhino.DocObjects.TextureType.PhysicallyBasedTransparency, preview,

@@ -103,6 +103,7 @@ namespace ProRender
 
         private void MaterialsView_SelectedItemChanged(object sender, EventArgs e)
         {
+            var previousPreview = materialPreview.Image;
             // Category rows have one value and fall to the else branch, which clears the preview
             // and name.
             if (materialsView.SelectedItem is TreeGridItem item && item.Values.Length >= 2)
@@ -121,6 +122,7 @@ namespace ProRender
                 materialPreview.Image = null;
                 materialName.Text = "";
             }
+            previousPreview?.Dispose();
             return;
         }
 

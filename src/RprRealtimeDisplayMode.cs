@@ -62,9 +62,9 @@ namespace ProRender
         }
         public override bool StartRenderer(int w, int h, RhinoDoc doc, ViewInfo view, ViewportInfo viewportInfo, bool forCapture, RenderWindow renderWindow)
         {
-            // A repeated start while an engine exists returns true and ignores the new size and
-            // capture flag.
-            if (engine != null)
+            // A repeated start while an initialized engine exists returns true and ignores the new
+            // size and capture flag. An engine that failed to initialize is replaced.
+            if (engine != null && engine.Initialized)
                 return true;
 
             forViewCapture = forCapture;

@@ -74,7 +74,7 @@ namespace ProRender
             // See if this texture is already in the cache.
             // If not add it to be generated in PostRender
             var cache_workflow = texture.IsLinear() ? new LinearWorkflow() : engine.Workflow;
-            var crc = TextureCrc(texture, type, cache_workflow, flip, UseDiffuseAlphaForTransparency);
+            var crc = RhinoMath.CRC32(TextureCrc(texture, type, cache_workflow, flip, UseDiffuseAlphaForTransparency), UseWorkflow ? 1 : 0);
             var rpr_texture = engine.GetTexture(crc);
             // On a cache hit the evaluator is never initialized or sampled.
             if (rpr_texture != System.IntPtr.Zero)
@@ -164,10 +164,15 @@ namespace ProRender
                 // them. They are released right after the call.
                 var handle_buffer = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
 
-                Rpr.Check(Rpr.ContextCreateImage(engine.Context, format, rpr_object.AddrOfPinnedObject(), handle_buffer.AddrOfPinnedObject(), out rpr_texture));
-
-                rpr_object.Free();
-                handle_buffer.Free();
+                try
+                {
+                    Rpr.Check(Rpr.ContextCreateImage(engine.Context, format, rpr_object.AddrOfPinnedObject(), handle_buffer.AddrOfPinnedObject(), out rpr_texture));
+                }
+                finally
+                {
+                    rpr_object.Free();
+                    handle_buffer.Free();
+                }
             }
 
             // 'Collect' this texture for caching later.
