@@ -16,6 +16,5 @@ namespace ProRender
         void DetachEnvironment();
         bool HasCustomAttachDetach();
         void CustomAttach();
-        void CustomDetach();
     }
 }
