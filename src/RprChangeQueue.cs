@@ -288,7 +288,7 @@ namespace ProRender
 			{
 				// The stored integer is cast without range checks. An unknown value falls to the
 				// default case and bakes at 2048, the same as Low.
-				setting = (TextureBakingQuality)GetQueueRenderSettings().UserDictionary.GetInteger("TextureBakingQuality", 0);
+				setting = (TextureBakingQuality)GetQueueRenderSettings().UserDictionary.GetInteger(RprDataConstants.TextureBakingQuality, (int)RprDataConstants.TextureBakingQualityDefault);
 			}
 
 			// Each quality step doubles the bake edge length: 2048, 4096, 8192, 16384. A square

@@ -339,7 +339,7 @@ namespace ProRender
         /// renderPasses once quick feedback ends.
         /// </summary>
         private int numPasses = 1;
-        private int renderPasses = 32;
+        private int renderPasses = RprDataConstants.ContextIterationsDefault;
         public int MaxPasses = 512;
         public bool IsCompilingKernels { get; private set; } = true;
         public RenderQuality Quality { get; private set; } = RenderQuality.Ultra;
@@ -363,7 +363,7 @@ namespace ProRender
         /// </summary>
         protected virtual RenderQuality GetRenderQuality()
         {
-            return (RenderQuality)Doc.RenderSettings.UserDictionary.GetInteger("RenderQuality", 3);
+            return (RenderQuality)Doc.RenderSettings.UserDictionary.GetInteger(RprDataConstants.RenderQuality, RprDataConstants.RenderQualityDefault);
         }
 
         /// <summary>
@@ -406,10 +406,10 @@ namespace ProRender
         {
             ReadOnlyCollection<KeyValuePair<string, int>> deviceList = RprDeviceHelper.DeviceList;
             // With no saved device, the helper's default for the detected device list is used.
-            if (!ProRenderPlugIn.Instance.Settings.Keys.Contains("RenderDevice"))
+            if (!ProRenderPlugIn.Instance.Settings.Keys.Contains(RprDataConstants.RenderDevice))
                 return RprDeviceHelper.GetDefaultDevice(deviceList);
 
-            return ProRenderPlugIn.Instance.Settings.GetInteger("RenderDevice");
+            return ProRenderPlugIn.Instance.Settings.GetInteger(RprDataConstants.RenderDevice);
         }
 
         /// <summary>
@@ -516,7 +516,7 @@ namespace ProRender
             Initialized = true;
             CurrentPass = 0;
             activePasses = 0;
-            renderPasses = ProRenderPlugIn.Instance.Settings.GetInteger("ContextIterations", 32);
+            renderPasses = ProRenderPlugIn.Instance.Settings.GetInteger(RprDataConstants.ContextIterations, RprDataConstants.ContextIterationsDefault);
             environmentHandler = new RprEnvironmentHandler(this);
             // The world is built only after the scene and environment handler exist, because
             // adding meshes, lights and environments uses them. Frame buffers follow so RenderSize
@@ -537,7 +537,7 @@ namespace ProRender
         {
             var list = new List<ContextCreationFlagData>();
 
-            if (ProRenderPlugIn.Instance.Settings.GetBool("HybridLowMemory", false) && Quality != RenderQuality.Ultra)
+            if (ProRenderPlugIn.Instance.Settings.GetBool(RprDataConstants.HybridLowMemory, RprDataConstants.HybridLowMemoryDefault) && Quality != RenderQuality.Ultra)
             {
                 list.Add(new ContextCreationFlagData { flag = LowMemoryVertexFlag, value = RprDataConstants.LowMemoryVertexMemorySizeAddress() });
                 list.Add(new ContextCreationFlagData { flag = LowMemoryAccFlag, value = RprDataConstants.LowMemoryAccMemorySizeAddress() });
@@ -1635,10 +1635,10 @@ namespace ProRender
         public void UpdateRenderSettings(RenderSettings settings)
         {
             ArchivableDictionary dict = settings.UserDictionary;
-            int maxDepth = dict.GetInteger("MaxDepth", 8);
+            int maxDepth = dict.GetInteger(RprDataConstants.MaxDepth, RprDataConstants.MaxDepthDefault);
             RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.MAX_RECURSION, (uint)maxDepth));
 
-            RenderQuality renderQuality = (RenderQuality)(dict.GetInteger("RenderQuality", 3));
+            RenderQuality renderQuality = (RenderQuality)(dict.GetInteger(RprDataConstants.RenderQuality, RprDataConstants.RenderQualityDefault));
             if (Quality != RenderQuality.Ultra)
             {
                 if (renderQuality != RenderQuality.Ultra)
@@ -1648,20 +1648,20 @@ namespace ProRender
             }
             else
             {
-                int maxDepthDiffuse = dict.GetInteger("MaxDepthDiffuse", 2);
-                int maxDepthGlossy = dict.GetInteger("MaxDepthGlossy", 4);
-                int maxDepthRefraction = dict.GetInteger("MaxDepthRefraction", 4);
-                int maxDepthShadow = dict.GetInteger("MaxDepthShadow", 2);
+                int maxDepthDiffuse = dict.GetInteger(RprDataConstants.MaxDepthDiffuse, RprDataConstants.MaxDepthDiffuseDefault);
+                int maxDepthGlossy = dict.GetInteger(RprDataConstants.MaxDepthGlossy, RprDataConstants.MaxDepthGlossyDefault);
+                int maxDepthRefraction = dict.GetInteger(RprDataConstants.MaxDepthRefraction, RprDataConstants.MaxDepthRefractionDefault);
+                int maxDepthShadow = dict.GetInteger(RprDataConstants.MaxDepthShadow, RprDataConstants.MaxDepthShadowDefault);
 
                 RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.MAX_DEPTH_DIFFUSE, (uint)maxDepthDiffuse));
                 RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.MAX_DEPTH_GLOSSY, (uint)maxDepthGlossy));
                 RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.MAX_DEPTH_REFRACTION, (uint)maxDepthRefraction));
                 RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.MAX_DEPTH_SHADOW, (uint)maxDepthShadow));
 
-                bool textureCompression = dict.GetBool("TextureCompression", false);
+                bool textureCompression = dict.GetBool(RprDataConstants.TextureCompression, RprDataConstants.TextureCompressionDefault);
                 RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.TEXTURE_COMPRESSION, textureCompression ? (uint)1 : (uint)0));
 
-                double rayTolerance = dict.GetDouble("RayTolerance", 0.01);
+                double rayTolerance = dict.GetDouble(RprDataConstants.RayTolerance, RprDataConstants.RayToleranceDefault);
                 RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1f(context, RadeonProRender.Rpr.ContextInfo.RAY_CAST_EPISLON, (float)rayTolerance));
             }
         }
