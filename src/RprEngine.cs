@@ -439,7 +439,7 @@ namespace ProRender
 
             string location = Path.GetDirectoryName(ProRenderPlugIn.Instance.Assembly.Location);
 
-            string path3 = Path.Combine(location, "libNorthstar64.dylib");
+            string pluginPath = Path.Combine(location, "libNorthstar64.dylib");
 
             // Below Ultra quality this returns before Done is set, unlike the later failures.
             if (Quality != RenderQuality.Ultra && !RprDeviceHelper.IsUsingGPU(deviceFlags))
@@ -448,14 +448,14 @@ namespace ProRender
                 return false;
             }
 
-            string cacheDict = Path.Combine(location, $"Cache{Path.DirectorySeparatorChar}");
-            if (!Directory.Exists(cacheDict))
+            string cacheDirectory = Path.Combine(location, $"Cache{Path.DirectorySeparatorChar}");
+            if (!Directory.Exists(cacheDirectory))
             {
-                Directory.CreateDirectory(cacheDict);
+                Directory.CreateDirectory(cacheDirectory);
             }
             // Only one plugin is registered, and its index is passed to CreateContext (count 1)
             // and later made active.
-            int[] plugins = { RadeonProRender.Rpr.RegisterPlugin(path3)};
+            int[] plugins = { RadeonProRender.Rpr.RegisterPlugin(pluginPath)};
             if (plugins[0] == -1)
             {
                 RhinoApp.WriteLine("Unable to register: {0}", location);
@@ -479,13 +479,13 @@ namespace ProRender
                 }
                 list.Add(0);
                 GCHandle handle = GCHandle.Alloc(list.ToArray(), GCHandleType.Pinned);
-                RadeonProRender.Rpr.Check(RadeonProRender.Rpr.CreateContext(RprApiVersion, plugins, 1, deviceFlags, handle.AddrOfPinnedObject(), cacheDict, out context));
+                RadeonProRender.Rpr.Check(RadeonProRender.Rpr.CreateContext(RprApiVersion, plugins, 1, deviceFlags, handle.AddrOfPinnedObject(), cacheDirectory, out context));
 
                 handle.Free();
             }
             else
             {
-                RadeonProRender.Rpr.Check(RadeonProRender.Rpr.CreateContext(RprApiVersion, plugins, 1, deviceFlags, IntPtr.Zero, cacheDict, out context));
+                RadeonProRender.Rpr.Check(RadeonProRender.Rpr.CreateContext(RprApiVersion, plugins, 1, deviceFlags, IntPtr.Zero, cacheDirectory, out context));
             }
 
             // Check does not stop on a null context here, so context creation failure is caught by
@@ -1031,28 +1031,28 @@ namespace ProRender
                     {
                         // The source buffers are RGBA (4 floats per pixel). Depth keeps component
                         // 0 only, and albedo and normal keep 3 components.
-                        int depthIndex = index * 4;
-                        singleChannelDepthValues[index] = depthValues[depthIndex + 0];
+                        int rgbaIndex = index * 4;
+                        singleChannelDepthValues[index] = depthValues[rgbaIndex + 0];
 
-                        int pxValuesIndex = index * 3;
-                        albedoValuesRGB[pxValuesIndex + 0] = albedoValues[depthIndex + 0];
-                        albedoValuesRGB[pxValuesIndex + 1] = albedoValues[depthIndex + 1];
-                        albedoValuesRGB[pxValuesIndex + 2] = albedoValues[depthIndex + 2];
+                        int rgbIndex = index * 3;
+                        albedoValuesRGB[rgbIndex + 0] = albedoValues[rgbaIndex + 0];
+                        albedoValuesRGB[rgbIndex + 1] = albedoValues[rgbaIndex + 1];
+                        albedoValuesRGB[rgbIndex + 2] = albedoValues[rgbaIndex + 2];
 
                         // Normals arrive packed into 0..1 and are remapped to -1..1. For example,
                         // 0.75 becomes 0.5.
-                        normalValuesXYZ[pxValuesIndex + 0] = (normalValuesXYZW[depthIndex + 0] * 2f) - 1f;
-                        normalValuesXYZ[pxValuesIndex + 1] = (normalValuesXYZW[depthIndex + 1] * 2f) - 1f;
-                        normalValuesXYZ[pxValuesIndex + 2] = (normalValuesXYZW[depthIndex + 2] * 2f) - 1f;
+                        normalValuesXYZ[rgbIndex + 0] = (normalValuesXYZW[rgbaIndex + 0] * 2f) - 1f;
+                        normalValuesXYZ[rgbIndex + 1] = (normalValuesXYZW[rgbaIndex + 1] * 2f) - 1f;
+                        normalValuesXYZ[rgbIndex + 2] = (normalValuesXYZW[rgbaIndex + 2] * 2f) - 1f;
                     });
 
 
                     if (depthChannel != null)
                     {
-                        GCHandle normalHandle2 = GCHandle.Alloc(singleChannelDepthValues, GCHandleType.Pinned);
-                        var pixelBuffer = new Rhino.Render.PixelBuffer(normalHandle2.AddrOfPinnedObject());
+                        GCHandle depthHandle2 = GCHandle.Alloc(singleChannelDepthValues, GCHandleType.Pinned);
+                        var pixelBuffer = new Rhino.Render.PixelBuffer(depthHandle2.AddrOfPinnedObject());
                         depthChannel.SetValues(new Rectangle(0, 0, RenderSize.Width, RenderSize.Height), RenderSize, pixelBuffer);
-                        normalHandle2.Free();
+                        depthHandle2.Free();
                     }
 
                     if (albedoChannel != null)
