@@ -1077,7 +1077,7 @@ namespace ProRender
                 normalHandle.Free();
             }
             // Progress fraction: pass 250 of 500 shows 0.5.
-            RenderWindow.SetProgress(string.Format("{0} / {1}", CurrentPass, MaxPasses), ((float)CurrentPass / (float)MaxPasses));
+            RenderWindow.SetProgress(string.Format("{0} / {1}", CurrentPass, MaxPasses), ((float)CurrentPass / MaxPasses));
             RenderWindow.Invalidate();
         }
 
@@ -1295,7 +1295,7 @@ namespace ProRender
         /// </summary>
         private void CalculateSensorSize(out float sensorWidth, out float sensorHeight)
         {
-            float aspectRatio = (float)RenderSize.Width / (float)RenderSize.Height;
+            float aspectRatio = (float)RenderSize.Width / RenderSize.Height;
             // When the image width is greater than the image height, the sensor height is set to 24mm.
             // Otherwise the sensor width is set to 24mm; the other side follows the aspect ratio.
             if (RenderSize.Width > RenderSize.Height)
@@ -1659,7 +1659,7 @@ namespace ProRender
                 RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.MAX_DEPTH_SHADOW, (uint)maxDepthShadow));
 
                 bool textureCompression = dict.GetBool(RprDataConstants.TextureCompression, RprDataConstants.TextureCompressionDefault);
-                RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.TEXTURE_COMPRESSION, textureCompression ? (uint)1 : (uint)0));
+                RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1u(context, RadeonProRender.Rpr.ContextInfo.TEXTURE_COMPRESSION, textureCompression ? 1u : 0u));
 
                 double rayTolerance = dict.GetDouble(RprDataConstants.RayTolerance, RprDataConstants.RayToleranceDefault);
                 RadeonProRender.Rpr.Check(RadeonProRender.Rpr.ContextSetParameterByKey1f(context, RadeonProRender.Rpr.ContextInfo.RAY_CAST_EPISLON, (float)rayTolerance));

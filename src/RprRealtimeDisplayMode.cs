@@ -100,7 +100,7 @@ namespace ProRender
         public override double CaptureProgress()
         {
             if (engine != null)
-                return (double)engine.CurrentPass / (double)engine.MaxPasses;
+                return (double)engine.CurrentPass / engine.MaxPasses;
             return 0;
         }
 

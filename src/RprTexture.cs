@@ -91,8 +91,8 @@ namespace ProRender
             var worldAxisX = new Vector3d(0, 0, 0);
             var worldAxisY = new Vector3d(0, 0, 0);
 
-            float xFactor = 1.0f / (float)size.Width;
-            float yFactor = 1.0f / (float)size.Height;
+            float xFactor = 1.0f / size.Width;
+            float yFactor = 1.0f / size.Height;
 
             for (int y = 0; y < size.Height; y++)
             {
@@ -101,10 +101,10 @@ namespace ProRender
 
                 // Samples at texel centres. With a height of 4, v takes 0.125, 0.375, 0.625 and
                 // 0.875.
-                var v = (float)((float)yFactor * (y + 0.5f));
+                var v = yFactor * (y + 0.5f);
                 for (int x = 0; x < size.Width; x++)
                 {
-                    var u = (float)((float)xFactor * (x + 0.5f));
+                    var u = xFactor * (x + 0.5f);
                     var uv = new Point3d(u, v, 0);
                     var color = evaluator.GetColor(uv, worldAxisX, worldAxisY);
 

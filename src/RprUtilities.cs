@@ -137,7 +137,7 @@ namespace ProRender
         {
             char[] normalMapData = new char[textureSize.Width * textureSize.Height * 4];
             Vector3d N = new Vector3d(127.5, 127.5, 127.5);
-            const double texelScale = (double)1.0 / 255.0;
+            const double texelScale = 1.0 / 255.0;
             Vector3d tsn = Vector3d.Zero;
 
             for (int y = 0; y < textureSize.Height; ++y)
