@@ -40,7 +40,7 @@ namespace ProRender
         /// edges. Adding the size before the modulo keeps offsets of -1 non-negative: x=0 with
         /// dx=-1 and width 256 reads column 255. The value is scaled, then clamped to 0..255.
         /// </summary>
-        public static int P(int dx, int dy, int x, int y, Size size, char[] buffer, int stride, float scale)
+        public static int SampleHeight(int dx, int dy, int x, int y, Size size, char[] buffer, int stride, float scale)
         {
             return Clamp((int)(buffer[(((dx + x + size.Width) % size.Width) + ((dy + y + size.Height) % size.Height) * size.Width) * stride] * scale), 0, 255);
         }
@@ -150,14 +150,14 @@ namespace ProRender
                     var alpha = buffer[offset];
                     normalMapData[offset + 3] = (char)Clamp((int)(alpha * scale), 0, 255);
 
-                    int s11 = P(-1, -1, x, y, textureSize, buffer, stride, scale);
-                    int s12 = P(0, -1, x, y, textureSize, buffer, stride, scale);
-                    int s13 = P(1, -1, x, y, textureSize, buffer, stride, scale);
-                    int s21 = P(-1, 1, x, y, textureSize, buffer, stride, scale);
-                    int s22 = P(0, 1, x, y, textureSize, buffer, stride, scale);
-                    int s23 = P(1, 1, x, y, textureSize, buffer, stride, scale);
-                    int s31 = P(-1, 0, x, y, textureSize, buffer, stride, scale);
-                    int s32 = P(1, 0, x, y, textureSize, buffer, stride, scale);
+                    int s11 = SampleHeight(-1, -1, x, y, textureSize, buffer, stride, scale);
+                    int s12 = SampleHeight(0, -1, x, y, textureSize, buffer, stride, scale);
+                    int s13 = SampleHeight(1, -1, x, y, textureSize, buffer, stride, scale);
+                    int s21 = SampleHeight(-1, 1, x, y, textureSize, buffer, stride, scale);
+                    int s22 = SampleHeight(0, 1, x, y, textureSize, buffer, stride, scale);
+                    int s23 = SampleHeight(1, 1, x, y, textureSize, buffer, stride, scale);
+                    int s31 = SampleHeight(-1, 0, x, y, textureSize, buffer, stride, scale);
+                    int s32 = SampleHeight(1, 0, x, y, textureSize, buffer, stride, scale);
 
                     // Y compares the row above against the row below. X compares the left column
                     // against the right. Weights are 1, 2, 1, and the result is scaled from 0..255
